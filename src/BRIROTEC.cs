@@ -242,6 +242,7 @@ static class Program
                         form.BeginInvoke((Action)delegate { tray.ShowHistory(lines); });
                     };
                 };
+                form.Installed += hookTray;
                 if (cfg.Installed) hookTray(cfg);
 
                 // The show event is signalled by a duplicate start. The loop ends when the handle
