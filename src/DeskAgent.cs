@@ -18,6 +18,7 @@ sealed class DeskAgent : IDisposable
 {
     static readonly object LogGate = new object();
     static readonly Stopwatch Clock = Stopwatch.StartNew();
+    static readonly ImageCodecInfo JpegCodec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
 
     readonly string _server;
     readonly object _sendGate = new object();
@@ -196,8 +197,7 @@ sealed class DeskAgent : IDisposable
                 EndSession();
                 break;
             case "wake":
-                List<string> macs = new List<string>();
-                foreach (object o in (IEnumerable)m["macs"]) macs.Add(Convert.ToString(o));
+                List<string> macs = Strings(m["macs"]);
                 new Thread(delegate()
                 {
                     int sent = NetTools.SendWake(macs);
@@ -208,9 +208,7 @@ sealed class DeskAgent : IDisposable
                 SetUnattended(Flag(m, "on"), false);
                 break;
             case "history":
-                List<string> lines = new List<string>();
-                foreach (object o in (IEnumerable)m["lines"]) lines.Add(Convert.ToString(o));
-                HistoryReceived?.Invoke(lines);
+                HistoryReceived?.Invoke(Strings(m["lines"]));
                 break;
         }
     }
@@ -219,6 +217,13 @@ sealed class DeskAgent : IDisposable
     {
         object o;
         return m.TryGetValue(k, out o) && o != null ? Convert.ToString(o) : "";
+    }
+
+    static List<string> Strings(object list)
+    {
+        List<string> result = new List<string>();
+        foreach (object o in (IEnumerable)list) result.Add(Convert.ToString(o));
+        return result;
     }
 
     static bool Flag(Dictionary<string, object> m, string k)
@@ -365,12 +370,11 @@ sealed class DeskAgent : IDisposable
 
     static byte[] Jpeg(Bitmap bmp, int quality)
     {
-        ImageCodecInfo codec = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
         using (EncoderParameters ps = new EncoderParameters(1))
         using (MemoryStream ms = new MemoryStream())
         {
             ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
-            bmp.Save(ms, codec, ps);
+            bmp.Save(ms, JpegCodec, ps);
             return ms.ToArray();
         }
     }
