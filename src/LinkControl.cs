@@ -107,6 +107,9 @@ sealed class LinkControl
         lock (_gate)
         {
             _baseWidth = Math.Max(320, baseWidth);
+            // Kľúčový rámec z doterajšieho levelu sa prepočíta na najjemnejší level
+            if (_lastKeyBytes > 0)
+                _lastKeyBytes = (int)(_lastKeyBytes / _steps[_level].Cost);
             _steps = BuildSteps(_baseWidth);
             _flight.Clear();
             _inflightBytes = 0;
@@ -119,11 +122,14 @@ sealed class LinkControl
             _level = 0;
             _levelAt = now;
             // Capacity and key size survive a reset. The start level is the finest one whose key
-            // frame transfers within 1.5 s.
+            // frame transfers within 1.5 s, and the key size is rescaled to it.
             if (_capacity > 0 && _lastKeyBytes > 0)
             {
-                while (_level + 1 < _steps.Count && KeyMs(_level) > 1500)
-                    _level++;
+                int start = 0;
+                while (start + 1 < _steps.Count && KeyMs(start) > 1500)
+                    start++;
+                _lastKeyBytes = (int)(_lastKeyBytes * _steps[start].Cost);
+                _level = start;
             }
         }
     }
@@ -306,7 +312,12 @@ sealed class LinkControl
     bool OpenLocked(double now)
     {
         if (_legacy)
+        {
+            // Bez potvrdení sa rámce v lete nesledujú
+            _flight.Clear();
+            _inflightBytes = 0;
             return true;
+        }
         // Without any ack within 2.5 s of the oldest frame, the viewer is treated as legacy and
         // gating stops for good, until an ack arrives.
         if (!_acked && _flight.Count > 0 && now - _flight[0].At > LegacyAfterMs)
@@ -367,6 +378,9 @@ sealed class LinkControl
     {
         lock (_gate)
         {
+            // Staré rámce sa odoberajú aj vtedy, keď divák nepotvrdzuje
+            while (_recent.Count > 0 && now - _recent.Peek().Key > 1500)
+                _recentBytes -= _recent.Dequeue().Value;
             if (!_acked || _legacy)
                 return false;
             if (now - _windowStart < 500)
@@ -385,8 +399,6 @@ sealed class LinkControl
                 congested = false;
             if (congested)
                 _congestAt = now;
-            while (_recent.Count > 0 && now - _recent.Peek().Key > 1500)
-                _recentBytes -= _recent.Dequeue().Value;
 
             bool freeMargin = _capacity <= 0 ||
                 _recentBytes / 1500.0 / _steps[_level].Cost < _capacity * 0.3;
