@@ -33,7 +33,7 @@ static class Program
         try
         {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)0x00003000; }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; }
             catch {} // Tls13 — staršie .NET ho nemá
         }
         catch {}
@@ -53,11 +53,11 @@ static class Program
                 }
             }
 
-            bool sandboxBez = Environment.GetEnvironmentVariable("BRIROTEC_BEZ_INSTALACIE") == "1";
+            bool bezInstalacie = Environment.GetEnvironmentVariable("BRIROTEC_BEZ_INSTALACIE") == "1";
             DeviceConfig existing = DeviceConfig.Load();
             // An upgrade is only considered when a device is registered, the test variable is not
             // set and this process is not the installed file itself.
-            bool shouldUpgrade = existing.Installed && !sandboxBez && !Installer.RunningInstalledCopy();
+            bool shouldUpgrade = existing.Installed && !bezInstalacie && !Installer.RunningInstalledCopy();
             // The copy is replaced only when length or SHA-256 differs. Starting the same build
             // from elsewhere just launches the installed copy.
             bool needsReplace = shouldUpgrade && !Installer.SameAsInstalled();
@@ -102,10 +102,10 @@ static class Program
                     // why the child's --po-instalacii/--background path waits for it.
                     Process.Start(new ProcessStartInfo(Installer.InstalledExe, upd ? "--background" : "--po-instalacii") { UseShellExecute = false });
                 }
-                catch (Exception exU)
+                catch (Exception ex)
                 {
-                    DeskAgent.Log("Aktualizácia nainštalovanej kópie zlyhala: " + exU.Message);
-                    MessageBox.Show("Novú verziu sa nepodarilo nainštalovať: " + exU.Message,
+                    DeskAgent.Log("Aktualizácia nainštalovanej kópie zlyhala: " + ex.Message);
+                    MessageBox.Show("Novú verziu sa nepodarilo nainštalovať: " + ex.Message,
                         "Pomoc Alfa Servis", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
                 return;
@@ -159,8 +159,6 @@ static class Program
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // Read again instead of reusing sandboxBez. Both come from the same variable.
-            bool bezInstalacie = Environment.GetEnvironmentVariable("BRIROTEC_BEZ_INSTALACIE") == "1";
             if (!cfg.Installed && !bezInstalacie)
             {
                 using (InstallForm ins = new InstallForm(server))
@@ -181,9 +179,9 @@ static class Program
                         { UseShellExecute = false });
                     return;
                 }
-                catch (Exception exZ)
+                catch (Exception ex)
                 {
-                    DeskAgent.Log("Spustenie nainštalovanej kópie: " + exZ.Message);
+                    DeskAgent.Log("Spustenie nainštalovanej kópie: " + ex.Message);
                     // If the installed copy cannot be started, this process continues as the agent
                     // with the freshly saved configuration.
                     cfg = DeviceConfig.Load();
@@ -431,7 +429,7 @@ static class Installer
             }
             catch (IOException) { if (i >= 20) throw; }
             catch (UnauthorizedAccessException) { if (i >= 20) throw; }
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
         }
     }
 
