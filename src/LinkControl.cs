@@ -73,9 +73,9 @@ sealed class LinkControl
 
     static double QpCost(int qp)
     {
-        // 0x1C equals the first qps entry. Below it the cost stays at 1; between entries it is
+        // 28 equals the first qps entry. Below it the cost stays at 1; between entries it is
         // linear, so qp 34 gives 0.75 − 0.13/3 ≈ 0.707.
-        if (qp <= 0x1C)
+        if (qp <= 28)
             return 1.0;
         int[] qps = { 28, 33, 36, 40, 44 };
         double[] cost = { 1.0, 0.75, 0.62, 0.49, 0.35 };
@@ -150,7 +150,7 @@ sealed class LinkControl
         return steps;
     }
 
-    // Čas prenosu kľúčového rámca pri danom levelli
+    // Čas prenosu kľúčového rámca pri danom leveli
     double KeyMs(int level)
     {
         if (_capacity <= 0 || _lastKeyBytes <= 0)
