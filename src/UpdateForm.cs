@@ -34,19 +34,19 @@ class UpdateForm : Form
         var pad = Ui.S(32);
         var textW = Ui.S(420);
 
-        var rail_ = new BrandPanel
+        var side = new BrandPanel
         {
             Width = rail,
             TitleFont = Ui.HeroName,
             ShowLogo = true,
         };
-        rail_.Kicker = news ? "Aktualizované" : "Nová verzia";
+        side.Kicker = news ? "Aktualizované" : "Nová verzia";
         // In the news view the title shows the fixed "1.0" rather than info.Version, matching the
         // sub line of the update offer.
-        rail_.Title = "Verzia " + (news ? "1.0" : info.Version);
-        rail_.Sub = news ? "Program je aktualizovaný." : "Máte verziu 1.0.";
-        rail_.Perks = new[] { "Vaše číslo pre technika ostáva rovnaké", Ui.CallUs };
-        Controls.Add(rail_);
+        side.Title = "Verzia " + (news ? "1.0" : info.Version);
+        side.Sub = news ? "Program je aktualizovaný." : "Máte verziu 1.0.";
+        side.Perks = new[] { "Vaše číslo pre technika ostáva rovnaké", Ui.CallUs };
+        Controls.Add(side);
 
         int tx = rail + pad, y = Ui.S(30);
         var title = Ui.Text(news ? "Čo je nové" : "Je dostupná nová verzia", Ui.H1, tx, y, textW, Ui.Ink, Color.White);
@@ -109,7 +109,7 @@ class UpdateForm : Form
         AcceptButton = _go;
         // In the news view Escape triggers the same button that closes the form, because the later
         // button is hidden there.
-        CancelButton = news ? _go : (IButtonControl)_later;
+        CancelButton = news ? _go : _later;
 
         // The window is at least 420 scaled units tall, even when the change list is short.
         ClientSize = new Size(tx + textW + pad, Math.Max(_go.Bottom + Ui.S(26), Ui.S(420)));
